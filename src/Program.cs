@@ -13,17 +13,20 @@ namespace fw_splitter
         }
 
         /// <summary>
-        /// Consumes 3 bytes whether or not they match, so on success the stream is positioned at
-        /// the block type byte.
+        /// Consumes 3 bytes on success, so the stream is positioned at the block type byte. On
+        /// failure it steps back by the bytes it read, leaving the stream where it was.
         /// </summary>
         static public bool hasHeader(FileStream fl)
         {
             byte[] arr = new byte[3];
 
-            fl.Read(arr, 0, 3);
+            int bytesRead = fl.Read(arr, 0, 3);
             for (int i = 0; i < 3; i++)
                 if (arr[i] != 'M')
+                {
+                    fl.Seek(-bytesRead, SeekOrigin.Current);
                     return false;
+                }
 
             return true;
         }
@@ -178,7 +181,7 @@ namespace fw_splitter
 
         static void Main(string[] args)
         {
-            byte[] arr = new byte[16384];
+            byte[] arr = new byte[65536];
             blockHeader hd;
             bool saveHeader = false;
             bool masterFlash = false;
@@ -249,8 +252,8 @@ namespace fw_splitter
                     else
                         bytesToRead -= 6;
 
-                    // A block size over 16384 makes Read throw, because arr is that long. A short
-                    // read skips saving the block but the loop still continues.
+                    // arr holds any size the 16-bit field can give. A short read skips saving the
+                    // block but the loop still continues.
                     bytesRead = fl.Read(arr, 0, bytesToRead);
                     if (bytesRead == bytesToRead)
                     {
