@@ -64,10 +64,9 @@ namespace fw_splitter
                     return true;
                 }
 
-                // Skip past the first mismatching byte; the bytes after it move to the front of
-                // the buffer and the next read refills only the tail. With a mismatch at index 3,
-                // bytes 4..16 become 0..12 and 4 new bytes are read.
-                bytesToRead++;
+                // Step forward one byte, so a marker that starts inside a partial match is still
+                // found; bytes 1..16 move to the front of the buffer and 1 new byte is read.
+                bytesToRead = 1;
                 Array.Copy(arr, bytesToRead, arr, 0, 17 - bytesToRead);
             }
             while (offset + bytesToRead < fl.Length);
@@ -130,13 +129,13 @@ namespace fw_splitter
             // saved block begin with its own "MMM" header.
             fl1.Seek(-6, SeekOrigin.Current); // step back 6 bytes to read block's header
 
-            // hd.size is 16-bit and the buffer holds 16384 bytes, so a larger header size makes
-            // Read throw.
+            // findHeader matched the size bytes 0x38 0x00, so hd.size is 56 and fits the buffer.
             bytesRead = fl1.Read(arr, 0, size);
             fl = File.Open(blockName, FileMode.Create);
             if (bytesRead != size)
             {
                 Console.WriteLine("Error reading file!");
+                fl.Close();
                 return false;
             }
 
@@ -159,6 +158,7 @@ namespace fw_splitter
                 if (bytesRead != size)
                 {
                     Console.WriteLine("Error reading file!");
+                    fl.Close();
                     return false;
                 }
 
